@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace VisualBreakRecorder
@@ -144,7 +145,9 @@ namespace VisualBreakRecorder
             if (string.IsNullOrEmpty(val)) return "";
             // Backslashes are doubled first, so the backslashes added by the later replacements
             // are not doubled again. For example, a"b becomes a\"b, not a\\"b.
-            return val.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
+            // Any other control character is written as \u00XX, so the line stays valid JSON.
+            return Regex.Replace(val.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t"),
+                "[\u0000-\u001f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
         }
 
         private static void RotateIfNeeded()

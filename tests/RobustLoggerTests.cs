@@ -15,7 +15,7 @@ namespace VisualBreakRecorder.Tests
             Find.TickManager = new TickManager { TicksGame = 42, CurTimeSpeed = TimeSpeed.Fast };
             Find.CurrentMap = new Map(3, 3);
             Find.CurrentMap.thingGrid.Register(new Pawn(), new IntVec3(1, 0, 1));
-            string message = "said \"hi\" \\ then\nleft\r\tagain";
+            string message = "said \"hi\" \\ then\nleft\r\tagain\u0007";
 
             var record = Assert.Single(Host.Records(() => RobustLogger.Log("json_check", message, new Dictionary<string, string> { { "quote\"key", "back\\slash" } })));
 
