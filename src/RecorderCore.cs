@@ -19,7 +19,7 @@ using RimWorld;
 namespace VisualBreakRecorder
 {
     /// <summary>
-    /// LAYER 1: Entry point for the Mod.
+    /// Entry point for the Mod.
     /// This constructor runs when Mods are loaded and starts the recorder.
     /// </summary>
     public class RecorderMod : Mod
@@ -34,7 +34,7 @@ namespace VisualBreakRecorder
     }
 
     /// <summary>
-    /// LAYER 2: The Core Logic.
+    /// The Core Logic.
     /// Handles patching and data collection.
     /// </summary>
     [StaticConstructorOnStartup]
@@ -75,13 +75,13 @@ namespace VisualBreakRecorder
 
             try 
             {
-                // 2. Initialize File Paths
+                // Initialize File Paths
                 _logPath = System.IO.Path.Combine(rootDir, "Logs", "visual_break.jsonl");
                 // Must run before any Log call, because it sets the path and starts the writer
                 // thread.
                 RobustLogger.Initialize(_logPath);
                 
-                // 3. Setup Unity Monitoring Object
+                // Setup Unity Monitoring Object
                 SetupMonitorObject();
 
                 if (Prefs.DevMode)
@@ -89,7 +89,7 @@ namespace VisualBreakRecorder
                     RobustLogger.Log("foundation", "Visual Audit Protocol Stabilized");
                 }
                 
-                // 4. Patch Everything (Visual Only)
+                // Patch Everything (Visual Only)
                 var harmony = new Harmony("sentinel.visual.recorder");
                 
                 // Visuals - patched once the long loading events have finished

@@ -194,7 +194,7 @@ namespace VisualBreakRecorder
             
             while (_running)
             {
-                // A. Lock and Wait
+                // Lock and Wait
                 lock (_lock)
                 {
                     // The one-second timeout makes the thread re-check _running even if no pulse
@@ -208,7 +208,7 @@ namespace VisualBreakRecorder
                     // written before the thread ends.
                     if (!_running && _logQueue.Count == 0) return;
 
-                    // B. Batch Dequeue
+                    // Batch Dequeue
                     while (_logQueue.Count > 0)
                     {
                         // Takes every pending line at once, so producers are blocked only for the
@@ -217,7 +217,7 @@ namespace VisualBreakRecorder
                     }
                 }
 
-                // C. Write (Disk I/O)
+                // Write (Disk I/O)
                 if (batch.Count > 0)
                 {
                     try
