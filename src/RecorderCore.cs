@@ -64,7 +64,7 @@ namespace VisualBreakRecorder
         /// Shared by every patched draw call across all pawns, so each call is compared with
         /// whatever was drawn just before it.
         /// </summary>
-        private static float _lastLoggedY = 0f;
+        private static float _lastDrawY = 0f;
 
         public static void Initialize(string rootDir)
         {
@@ -154,12 +154,12 @@ namespace VisualBreakRecorder
             // Flags only near-equal heights, not identical ones. For example, 0.5 followed by
             // 0.50005 differs by 0.00005 and is logged, while 0.5 followed by 0.5 differs by 0 and
             // is not.
-            if (Math.Abs(currentY - _lastLoggedY) > 0f && Math.Abs(currentY - _lastLoggedY) < 0.0001f)
+            if (Math.Abs(currentY - _lastDrawY) > 0f && Math.Abs(currentY - _lastDrawY) < 0.0001f)
             {
                 WriteToLog("layer_collision", $"Z-Fighting at Y: {currentY}. Potential flickering detected.");
             }
             // Updated on every call, logged or not, so the next call compares against this height.
-            _lastLoggedY = currentY;
+            _lastDrawY = currentY;
         }
 
         public static void WriteToLog(string type, string message)
