@@ -490,24 +490,24 @@ namespace VisualBreakRecorder
             if (alert == null) return "Unknown Alert";
             try
             {
-                var prop = typeof(Alert).GetProperty("Label", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                if (prop != null)
+                var labelProperty = typeof(Alert).GetProperty("Label", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                if (labelProperty != null)
                 {
-                    object val = prop.GetValue(alert, null);
+                    object val = labelProperty.GetValue(alert, null);
                     if (val != null) return val.ToString();
                 }
 
-                var method = typeof(Alert).GetMethod("Label", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                if (method != null)
+                var labelMethod = typeof(Alert).GetMethod("Label", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                if (labelMethod != null)
                 {
-                    object val = method.Invoke(alert, null);
+                    object val = labelMethod.Invoke(alert, null);
                     if (val != null) return val.ToString();
                 }
 
-                var method2 = typeof(Alert).GetMethod("GetLabel", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                if (method2 != null)
+                var getLabelMethod = typeof(Alert).GetMethod("GetLabel", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                if (getLabelMethod != null)
                 {
-                    object val = method2.Invoke(alert, null);
+                    object val = getLabelMethod.Invoke(alert, null);
                     if (val != null) return val.ToString();
                 }
             }
