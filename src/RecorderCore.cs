@@ -279,11 +279,10 @@ namespace VisualBreakRecorder
                                 {
                                     // Stacks are summed per def name. For example, silver stacks
                                     // of 50 and 30 on screen give Silver: 80.
-                                    int stackCount = t.stackCount;
                                     if (criticalItemsTally.ContainsKey(dName))
-                                        criticalItemsTally[dName] += stackCount;
+                                        criticalItemsTally[dName] += t.stackCount;
                                     else
-                                        criticalItemsTally[dName] = stackCount;
+                                        criticalItemsTally[dName] = t.stackCount;
                                 }
                             }
                         }

@@ -226,11 +226,8 @@ namespace VisualBreakRecorder
                         // most one batch before it rotates.
                         RotateIfNeeded(); 
                         
-                        string combined = string.Join("", batch.ToArray());
-
-                        
                         // Fast Append
-                        File.AppendAllText(_logPath, combined);
+                        File.AppendAllText(_logPath, string.Join("", batch.ToArray()));
                     }
                     catch 
                     {
